@@ -1,9 +1,6 @@
 using Nancy;
-using Nancy.ModelBinding;
-using Nancy.Responses;
 using PdfiumViewer;
 using Newtonsoft.Json.Linq;
-using Nancy.Conventions;
 using RestSharp;
 using SPCommon;
 using StackExchange.Redis;
@@ -85,6 +82,7 @@ namespace SPAgent
                             Console.WriteLine("upload end at " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
                         PSTask task = agent.CreatePSTask(job_no, spool_no, printRange, outdir);
+                        taskId = task.taskId;
                         var fileNo = 0;
                         for (var i = 0; i < printRange.Count; ++i)
                         {
