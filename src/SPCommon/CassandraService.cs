@@ -10,17 +10,21 @@ namespace SPCommon
     {
         private Cluster cluster;
         private ISession session;
+        private PreparedStatement insert, select, count, delete;
 
         public void connect(string[] contactPoints, string uid, string pwd, string keyspace)
         {
             cluster = Cluster.Builder().AddContactPoints(contactPoints).WithCredentials(uid, pwd).Build();
             session = cluster.Connect(keyspace);
+            insert = session.Prepare("INSERT INTO pdf_files (job_no, spool_no, piece_no, chunk_no, data) VALUES (?, ?, ?, ?, ?)");
+            select = session.Prepare("SELECT data FROM pdf_files WHERE job_no=? AND spool_no=? AND piece_no=?");
+            count = session.Prepare("SELECT COUNT(*) FROM pdf_files WHERE job_no=? AND spool_no=? AND chunk_no=? ALLOW FILTERING");
+            delete = session.Prepare("DELETE FROM pdf_files WHERE job_no=? AND spool_no=?");
         }
 
         public void uploadPdfFile(string path, string job_no, string spool_no, int piece_no, long chunkSize)
         {
             byte[] bytes = File.ReadAllBytes(path);
-            PreparedStatement insert = session.Prepare("INSERT INTO pdf_files (job_no, spool_no, piece_no, chunk_no, data) VALUES (?, ?, ?, ?, ?)");
             int chunk_no = 0;
             for (long offset = 0; offset < bytes.Length; offset += chunkSize)
             {
@@ -32,19 +36,16 @@ namespace SPCommon
 
         public byte[] downloadPdfFile(string job_no, string spool_no, int piece_no)
         {
-            PreparedStatement select = session.Prepare("SELECT data FROM pdf_files WHERE job_no=? AND spool_no=? AND piece_no=?");
             return session.Execute(select.Bind(job_no, spool_no, piece_no)).SelectMany(row => row.GetValue<byte[]>("data")).ToArray();
         }
 
         public long countPdfFiles(string job_no, string spool_no)
         {
-            PreparedStatement count = session.Prepare("SELECT COUNT(*) FROM pdf_files WHERE job_no=? AND spool_no=? AND chunk_no=? ALLOW FILTERING");
             return session.Execute(count.Bind(job_no, spool_no, 0)).First().GetValue<long>("count");
         }
 
         public void deletePdfFiles(string job_no, string spool_no)
         {
-            PreparedStatement delete = session.Prepare("DELETE FROM pdf_files WHERE job_no=? AND spool_no=?");
             session.Execute(delete.Bind(job_no, spool_no));
         }
 
