@@ -138,7 +138,10 @@ namespace Cassandra
                 else if (other.Groups[1].Value == "COUNT(*)")
                     result.Rows.Add(new Row { Values = new Dictionary<string, object> { { "count", (long)table.FindAll(match).Count } } });
                 else
-                    result.Rows.AddRange(table.FindAll(match).Select(row => new Row { Values = Regex.Split(other.Groups[1].Value, @"\s*,\s*").ToDictionary(c => c, c => row[c]) }));
+                {
+                    string[] columns = Regex.Split(other.Groups[1].Value, @"\s*,\s*");
+                    result.Rows.AddRange(table.FindAll(match).Select(row => new Row { Values = columns.ToDictionary(c => c, c => row[c]) }));
+                }
             }
             return result;
         }
