@@ -6,6 +6,7 @@ namespace SPCommon
 {
     // Competing consumers on Redis: messages wait in the list `name`, the channel `name` wakes the consumers,
     // and each woken connection pops until the list is empty, so every message is handled by exactly one of them.
+    // A consumer also pops once it has subscribed, so the messages that waited for a consumer are handled too.
     public static class RedisMQ
     {
         public static void CompetingConsumerPublish<T>(ConnectionMultiplexer redis, string name, T message)
@@ -16,14 +17,16 @@ namespace SPCommon
 
         public static void CompetingConsumerSubscribe<T>(ConnectionMultiplexer redis, string name, Action<T> handler)
         {
-            redis.GetSubscriber().Subscribe(new RedisChannel(name, RedisChannel.PatternMode.Literal), (channel, notice) =>
+            Action<RedisChannel, RedisValue> drain = (channel, notice) =>
             {
                 RedisValue item;
                 while (!(item = redis.GetDatabase().ListLeftPop(name)).IsNull)
                 {
                     handler(JsonConvert.DeserializeObject<T>(item));
                 }
-            });
+            };
+            redis.GetSubscriber().Subscribe(new RedisChannel(name, RedisChannel.PatternMode.Literal), drain);
+            drain(new RedisChannel(name, RedisChannel.PatternMode.Literal), RedisValue.Null);
         }
     }
 }

@@ -35,6 +35,7 @@ namespace SPAgent.Tests
             {
                 RedisMQ.CompetingConsumerPublish(a, name, "left from an earlier run");
                 RedisMQ.CompetingConsumerSubscribe<string>(a, name, handled.Enqueue);
+                Assert.Single(handled); // the one that waited, handled on subscribing
                 RedisMQ.CompetingConsumerSubscribe<string>(b, name, handled.Enqueue);
                 RedisMQ.CompetingConsumerPublish(b, name, "new");
                 AgentFixture.WaitFor(() => handled.Count, n => n == 2);
