@@ -55,6 +55,9 @@ namespace SPAgent
         [DllImport("kernel32.dll", ExactSpelling = true)]
         public static extern IntPtr GlobalUnlock(IntPtr handle);
 
+        [DllImport("kernel32.dll", ExactSpelling = true)]
+        public static extern IntPtr GlobalSize(IntPtr handle);
+
         public static SPAgent getInstance()
         {
             return instance;
@@ -559,6 +562,8 @@ namespace SPAgent
             {
                 hDevmode = printerSettings.GetHdevmode(printerSettings.DefaultPageSettings);
                 ptrDevmode = GlobalLock(hDevmode);
+                if (DevModeArray.Length > GlobalSize(hDevmode).ToInt64())
+                    throw new ArgumentException("the devmode file is larger than the printer's DEVMODE");
 
                 for (int i = 0; i < DevModeArray.Length; i++)
                 {
@@ -579,6 +584,7 @@ namespace SPAgent
                     GlobalFree(hDevmode);
                     hDevmode = System.IntPtr.Zero;
                 }
+                throw;
             }
         }
     }

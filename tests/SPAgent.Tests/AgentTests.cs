@@ -79,6 +79,24 @@ namespace SPAgent.Tests
             string piece = File.ReadAllText(AgentFixture.NewPieces(before, 1)[0]);
             Assert.StartsWith("%!PS", piece);
             Assert.Equal(2, Regex.Matches(piece, "%%Page:").Count);
+
+            // a saved devmode that the printer can't take: the tray's paper source is used instead
+            string devmode = Path.Combine(agent.config.devmodeDir, "SPAGENT_PS=T1=A4=N=MONO.bin");
+            Directory.CreateDirectory(agent.config.devmodeDir);
+            File.WriteAllBytes(devmode, new byte[220]);
+            TextWriter stdout = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                Assert.Null(Err("/psfile?task_id=" + task.taskId + "&file_no=0&piece_no=0"));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                File.Delete(devmode);
+            }
+            Assert.Contains("using PaperSource Upper Tray", log.ToString());
         }
 
         [Fact]
