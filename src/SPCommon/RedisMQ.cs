@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using StackExchange.Redis;
 
@@ -6,7 +7,7 @@ namespace SPCommon
 {
     // Competing consumers on Redis: messages wait in the list `name`, the channel `name` wakes the consumers,
     // and each woken connection pops until the list is empty, so every message is handled by exactly one of them.
-    // A consumer also pops once it has subscribed, so the messages that waited for a consumer are handled too.
+    // A consumer also pops once it has subscribed, as if woken, so the messages that waited for a consumer are handled too.
     public static class RedisMQ
     {
         public static void CompetingConsumerPublish<T>(ConnectionMultiplexer redis, string name, T message)
@@ -26,7 +27,7 @@ namespace SPCommon
                 }
             };
             redis.GetSubscriber().Subscribe(new RedisChannel(name, RedisChannel.PatternMode.Literal), drain);
-            drain(new RedisChannel(name, RedisChannel.PatternMode.Literal), RedisValue.Null);
+            Task.Run(() => drain(new RedisChannel(name, RedisChannel.PatternMode.Literal), RedisValue.Null));
         }
     }
 }

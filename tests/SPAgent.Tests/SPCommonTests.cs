@@ -35,7 +35,7 @@ namespace SPAgent.Tests
             {
                 RedisMQ.CompetingConsumerPublish(a, name, "left from an earlier run");
                 RedisMQ.CompetingConsumerSubscribe<string>(a, name, handled.Enqueue);
-                Assert.Single(handled); // the one that waited, handled on subscribing
+                Assert.Equal(1, AgentFixture.WaitFor(() => handled.Count, n => n == 1)); // the one that waited, on subscribing
                 RedisMQ.CompetingConsumerSubscribe<string>(b, name, handled.Enqueue);
                 RedisMQ.CompetingConsumerPublish(b, name, "new");
                 AgentFixture.WaitFor(() => handled.Count, n => n == 2);
