@@ -21,7 +21,7 @@ mariadb -e "CREATE DATABASE IF NOT EXISTS $(cfg dbDatabase);
     GRANT ALL ON $(cfg dbDatabase).* TO '$(cfg dbUid)'@'localhost';"
 mariadb "$(cfg dbDatabase)" < src/SPAgent/schema.sql
 
-up 6379 || redis-server --daemonize yes > /dev/null
+up 6379 || redis-server --daemonize yes --dir /tmp > /dev/null
 
 # the printer: a CUPS queue named as printers.json's driver, whose jobs land in /var/spool/spagent/ps
 install -m 0700 stubs/printer/spfile /usr/lib/cups/backend/spfile
