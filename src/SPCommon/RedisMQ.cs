@@ -8,8 +8,8 @@ namespace SPCommon
     // Competing consumers on Redis: messages wait in the list `name`, the channel `name` wakes the consumers,
     // and each woken connection pops until the list is empty, so every message is handled by exactly one of them.
     // A consumer also pops once it has subscribed, as if woken, so the messages that waited for a consumer are handled too.
-    // Each pop runs on a thread of its own: handlers block while they call routes, and Mono's thread pool, which also
-    // completes the Redis reads, grows too slowly for them, so Redis commands timed out.
+    // Each pop loop runs on a thread of its own: handlers block while they call routes, and Mono's thread pool, which
+    // also completes the Redis reads, grows too slowly for them, so Redis commands would time out.
     public static class RedisMQ
     {
         public static void CompetingConsumerPublish<T>(ConnectionMultiplexer redis, string name, T message)
@@ -20,7 +20,7 @@ namespace SPCommon
 
         public static void CompetingConsumerSubscribe<T>(ConnectionMultiplexer redis, string name, Action<T> handler)
         {
-            Action<RedisChannel, RedisValue> drain = (channel, notice) =>
+            Action drain = () =>
             {
                 RedisValue item;
                 while (!(item = redis.GetDatabase().ListLeftPop(name)).IsNull)
@@ -28,9 +28,9 @@ namespace SPCommon
                     handler(JsonConvert.DeserializeObject<T>(item));
                 }
             };
-            Action<RedisChannel, RedisValue> wake = (channel, notice) => Task.Factory.StartNew(() => drain(channel, notice), TaskCreationOptions.LongRunning);
-            redis.GetSubscriber().Subscribe(new RedisChannel(name, RedisChannel.PatternMode.Literal), wake);
-            wake(new RedisChannel(name, RedisChannel.PatternMode.Literal), RedisValue.Null);
+            Action wake = () => Task.Factory.StartNew(drain, TaskCreationOptions.LongRunning);
+            redis.GetSubscriber().Subscribe(new RedisChannel(name, RedisChannel.PatternMode.Literal), (channel, notice) => wake());
+            wake();
         }
     }
 }
