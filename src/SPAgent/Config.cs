@@ -57,15 +57,15 @@ namespace SPAgent
             return null;
         }
 
-        public static PrinterConfig FromJson(Newtonsoft.Json.Linq.JObject json)
+        public static PrinterConfig FromJson(JObject json)
         {
             PrinterConfig printerConfig = new PrinterConfig();
 
-            JArray jarrayPrinters = (Newtonsoft.Json.Linq.JArray)json["printers"];
+            JArray jarrayPrinters = (JArray)json["printers"];
 
             for (int i = 0; i < jarrayPrinters.Count; ++i)
             {
-                JObject jobjectPrinter = (Newtonsoft.Json.Linq.JObject)jarrayPrinters[i];
+                JObject jobjectPrinter = (JObject)jarrayPrinters[i];
 
                 Printer printer = new Printer();
                 printer.name = (string)jobjectPrinter["name"];
@@ -73,11 +73,11 @@ namespace SPAgent
                 printer.driver = (string)jobjectPrinter["driver"];
                 printer.driver = printer.driver.ToUpper();
 
-                JArray jarrayTrays = (Newtonsoft.Json.Linq.JArray)jobjectPrinter["trays"];
+                JArray jarrayTrays = (JArray)jobjectPrinter["trays"];
 
                 for (int j = 0; j < jarrayTrays.Count; ++j)
                 {
-                    JObject jobjectTray = (Newtonsoft.Json.Linq.JObject)jarrayTrays[j];
+                    JObject jobjectTray = (JObject)jarrayTrays[j];
 
                     Tray tray = new Tray();
                     tray.name = (string)jobjectTray["name"];
