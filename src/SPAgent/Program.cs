@@ -44,7 +44,7 @@ namespace SPAgent
         }
 
         [DllImport("winspool.Drv", EntryPoint = "DocumentPropertiesW", SetLastError = true, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [MarshalAs(UnmanagedType.LPWStr)] string pDeviceNameg, IntPtr pDevModeOutput, IntPtr pDevModeInput, int fMode);
+        static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [MarshalAs(UnmanagedType.LPWStr)] string pDeviceName, IntPtr pDevModeOutput, IntPtr pDevModeInput, int fMode);
 
         [DllImport("kernel32.dll", ExactSpelling = true)]
         public static extern IntPtr GlobalFree(IntPtr handle);
@@ -116,9 +116,9 @@ namespace SPAgent
 
                 Console.WriteLine("Running on " + BASE_URL);
 
-                foreach (ConnectionMultiplexer redis in redisConnections)
+                foreach (ConnectionMultiplexer conn in redisConnections)
                 {
-                    RedisMQ.CompetingConsumerSubscribe<Message>(redis, MqName, HandleMessage);
+                    RedisMQ.CompetingConsumerSubscribe<Message>(conn, MqName, HandleMessage);
                 }
 
                 Message message = new Message();
@@ -140,24 +140,24 @@ namespace SPAgent
                 return rst;
             }
 
-            string tool = file.PRINT.MACHINENAME;
+            string machineName = file.PRINT.MACHINENAME;
             string tray = file.PAPER.TRAY[0];
 
-            if (instance.printerConfig.GetPrinter(tool) == null)
+            if (instance.printerConfig.GetPrinter(machineName) == null)
             {
                 rst = "E_INVALID_PRINTER";
                 return rst;
             }
 
-            string printerName = instance.printerConfig.GetPrinter(tool).driver;
+            string printerName = instance.printerConfig.GetPrinter(machineName).driver;
 
-            if (instance.printerConfig.GetPrinter(tool).GetTray(tray) == null)
+            if (instance.printerConfig.GetPrinter(machineName).GetTray(tray) == null)
             {
                 rst = "E_INVALID_TRAY";
                 return rst;
             }
 
-            string paperSource = instance.printerConfig.GetPrinter(tool).GetTray(tray).paperSource;
+            string paperSource = instance.printerConfig.GetPrinter(machineName).GetTray(tray).paperSource;
 
             string file_key = string.Format("{0}={1}={2}={3}={4}", printerName, tray, file.PRINT.ITEMSIZE, file.PRINT.DUPLEX, file.PRINT.PRINTCOLORTYPE);
             string devmode = Path.Combine(config.devmodeDir, Utils.MakeValidFileName(file_key) + ".bin");
@@ -169,16 +169,16 @@ namespace SPAgent
                 return rst;
             }
 
-            Stream ppdf = new MemoryStream(bytes);
+            Stream pdfStream = new MemoryStream(bytes);
 
             PrinterSettings printerSettings;
-            using (PdfDocument pdfDocument = PdfDocument.Load(ppdf))
+            using (PdfDocument pdfDocument = PdfDocument.Load(pdfStream))
             {
                 printerSettings = new PrinterSettings();
                 printerSettings.PrinterName = printerName;
 
-                PdfPrintMultiplePages set = new PdfPrintMultiplePages(1, 1, Orientation.Horizontal, 0.0f);
-                PdfPrintSettings settings = new PdfPrintSettings(PdfPrintMode.AdjustDpi, set);
+                PdfPrintMultiplePages multiplePages = new PdfPrintMultiplePages(1, 1, Orientation.Horizontal, 0.0f);
+                PdfPrintSettings settings = new PdfPrintSettings(PdfPrintMode.AdjustDpi, multiplePages);
                 using (PrintDocument document = pdfDocument.CreatePrintDocument(settings))
                 {
                     document.DocumentName = task.taskId + "[" + file_no + "]";
@@ -527,7 +527,7 @@ namespace SPAgent
         /// <param name="Filename"></param>
         private int SetDevmode(PrinterSettings printerSettings, String Filename)
         {
-            // Check if we are defining the print paremeters ok.
+            // Check if we are defining the print parameters ok.
             try
             {
                 Byte[] DevModeArray;
