@@ -70,10 +70,10 @@ namespace SPAgent
         public void Init()
         {
             LoadConfig();
-            Console.WriteLine("Config : " + JsonConvert.SerializeObject(config, Formatting.Indented).ToString());
+            Console.WriteLine("Config : " + JsonConvert.SerializeObject(config, Formatting.Indented));
 
             LoadPrinterConfig();
-            Console.WriteLine("PrinterConfig : " + JsonConvert.SerializeObject(printerConfig, Formatting.Indented).ToString());
+            Console.WriteLine("PrinterConfig : " + JsonConvert.SerializeObject(printerConfig, Formatting.Indented));
 
             cassandraService = new CassandraService();
             cassandraService.connect(new[] { config.fileServer }, config.fileUid, config.filePwd, config.fileDatabase);
@@ -132,7 +132,7 @@ namespace SPAgent
         {
             string rst = null;
 
-            JobTicket jtk = instance.GetJobTicket(task.jobNo, task.spoolNo);
+            JobTicket jtk = GetJobTicket(task.jobNo, task.spoolNo);
             JobTicket._FILE file = jtk.GetMasterSpoolFile(task.spoolNo);
             if (file == null)
             {
@@ -143,26 +143,26 @@ namespace SPAgent
             string machineName = file.PRINT.MACHINENAME;
             string tray = file.PAPER.TRAY[0];
 
-            if (instance.printerConfig.GetPrinter(machineName) == null)
+            if (printerConfig.GetPrinter(machineName) == null)
             {
                 rst = "E_INVALID_PRINTER";
                 return rst;
             }
 
-            string printerName = instance.printerConfig.GetPrinter(machineName).driver;
+            string printerName = printerConfig.GetPrinter(machineName).driver;
 
-            if (instance.printerConfig.GetPrinter(machineName).GetTray(tray) == null)
+            if (printerConfig.GetPrinter(machineName).GetTray(tray) == null)
             {
                 rst = "E_INVALID_TRAY";
                 return rst;
             }
 
-            string paperSource = instance.printerConfig.GetPrinter(machineName).GetTray(tray).paperSource;
+            string paperSource = printerConfig.GetPrinter(machineName).GetTray(tray).paperSource;
 
             string file_key = string.Format("{0}={1}={2}={3}={4}", printerName, tray, file.PRINT.ITEMSIZE, file.PRINT.DUPLEX, file.PRINT.PRINTCOLORTYPE);
             string devmode = Path.Combine(config.devmodeDir, Utils.MakeValidFileName(file_key) + ".bin");
 
-            byte[] bytes = instance.GetDocFile(task.jobNo, task.spoolNo, piece_no);
+            byte[] bytes = GetDocFile(task.jobNo, task.spoolNo, piece_no);
             if (bytes.Length == 0)
             {
                 rst = "E_EMPTY_DOCUMENT";
@@ -214,7 +214,7 @@ namespace SPAgent
 
         public JobTicket GetJobTicket(string job_no, string spool_no)
         {
-            JObject res = instance.CallApi(string.Format("{0}?job_no={1}&spool_no={2}", config.apiUrlGetJobTicket, job_no, spool_no));
+            JObject res = CallApi(string.Format("{0}?job_no={1}&spool_no={2}", config.apiUrlGetJobTicket, job_no, spool_no));
             JobTicket jtk = JobTicket.FromJObject(res["jtk"]["data"].ToString());
 
             return jtk;
@@ -538,7 +538,7 @@ namespace SPAgent
                 fFile.Dispose();
                 SetDevmode(printerSettings, DevModeArray);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return -1;
             }
@@ -555,8 +555,8 @@ namespace SPAgent
         /// <param name="DevModeArray"></param>
         private void SetDevmode(PrinterSettings printerSettings, byte[] DevModeArray)
         {
-            IntPtr hDevmode = System.IntPtr.Zero;
-            IntPtr ptrDevmode = System.IntPtr.Zero;
+            IntPtr hDevmode = IntPtr.Zero;
+            IntPtr ptrDevmode = IntPtr.Zero;
 
             try
             {
@@ -567,7 +567,7 @@ namespace SPAgent
 
                 for (int i = 0; i < DevModeArray.Length; i++)
                 {
-                    System.Runtime.InteropServices.Marshal.WriteByte(ptrDevmode, i, DevModeArray[i]);
+                    Marshal.WriteByte(ptrDevmode, i, DevModeArray[i]);
                 }
 
                 GlobalUnlock(hDevmode);
@@ -575,14 +575,14 @@ namespace SPAgent
                 printerSettings.DefaultPageSettings.SetHdevmode(hDevmode);
                 GlobalFree(hDevmode);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
 
-                if (hDevmode != System.IntPtr.Zero)
+                if (hDevmode != IntPtr.Zero)
                 {
                     GlobalUnlock(hDevmode);
                     GlobalFree(hDevmode);
-                    hDevmode = System.IntPtr.Zero;
+                    hDevmode = IntPtr.Zero;
                 }
                 throw;
             }
