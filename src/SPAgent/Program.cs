@@ -215,9 +215,7 @@ namespace SPAgent
         public JobTicket GetJobTicket(string job_no, string spool_no)
         {
             JObject res = CallApi(string.Format("{0}?job_no={1}&spool_no={2}", config.apiUrlGetJobTicket, job_no, spool_no));
-            JobTicket jtk = JobTicket.FromJObject(res["jtk"]["data"].ToString());
-
-            return jtk;
+            return JobTicket.FromJObject(res["jtk"]["data"].ToString());
         }
 
         public int GetDocFileCount(string job_no, string spool_no)
@@ -251,9 +249,8 @@ namespace SPAgent
 
         public MySqlConnection GetDBConnection()
         {
-            MySqlConnection conn = new MySqlConnection(string.Format("Server={0};Database={1};Uid={2};Pwd={3}",
+            return new MySqlConnection(string.Format("Server={0};Database={1};Uid={2};Pwd={3}",
                         config.dbServer, config.dbDatabase, config.dbUid, config.dbPwd));
-            return conn;
         }
 
         public PSTask CreatePSTask(string job_no, string spool_no, List<JobTicket._PRINT_RANGE> printRange, string output_dir)
@@ -472,8 +469,7 @@ namespace SPAgent
             using (StreamReader r = new StreamReader("SPAConfig.json"))
             {
                 string json = r.ReadToEnd();
-                Config jsonConfig = JsonConvert.DeserializeObject<Config>(json);
-                config = jsonConfig;
+                config = JsonConvert.DeserializeObject<Config>(json);
             }
         }
 
@@ -482,8 +478,7 @@ namespace SPAgent
             using (StreamReader r = new StreamReader("printers.json"))
             {
                 string json = r.ReadToEnd();
-                PrinterConfig jsonConfig = PrinterConfig.FromJson(JObject.Parse(json));
-                printerConfig = jsonConfig;
+                printerConfig = PrinterConfig.FromJson(JObject.Parse(json));
             }
         }
 
@@ -493,9 +488,7 @@ namespace SPAgent
             client.Timeout = 60 * 60 * 1000; // 1hr timeout
             var request = new RestRequest();
             IRestResponse response = client.Execute(request);
-            var content = response.Content; // raw content as string
-
-            return JObject.Parse(content);
+            return JObject.Parse(response.Content); // raw content as string
         }
 
         public void CallApiAsync(string url)
@@ -505,8 +498,7 @@ namespace SPAgent
             var request = new RestRequest();
             client.ExecuteAsync(request, response =>
             {
-                var content = response.Content; // raw content as string
-                JObject.Parse(content);
+                JObject.Parse(response.Content); // raw content as string
             }
             );
         }
@@ -515,9 +507,7 @@ namespace SPAgent
             var client = new RestClient(url);
             client.Timeout = 60 * 60 * 1000; // 1hr timeout
             var request = new RestRequest();
-            var bytesRaw = client.DownloadData(request); // raw bytes
-
-            return bytesRaw;
+            return client.DownloadData(request); // raw bytes
         }
 
         /// <summary>
