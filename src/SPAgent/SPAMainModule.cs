@@ -145,11 +145,10 @@ namespace SPAgent
                 // check PIECE_STATUS
                 string job_base64 = parameters.job;
                 string path_base64 = Request.Query["path"];
-                string callback = Request.Query["callback"];
-                byte[] job_bin = System.Convert.FromBase64String(job_base64);
-                string job = System.Text.Encoding.UTF8.GetString(job_bin);
-                byte[] path_bin = System.Convert.FromBase64String(path_base64);
-                string path = System.Text.Encoding.UTF8.GetString(path_bin);
+                byte[] job_bin = Convert.FromBase64String(job_base64);
+                string job = Encoding.UTF8.GetString(job_bin);
+                byte[] path_bin = Convert.FromBase64String(path_base64);
+                string path = Encoding.UTF8.GetString(path_bin);
                 Console.Out.WriteLine("/res job={0}, path={1}", job, path);
                 string pattern = @"^(.+)\[(\w+)\]";
                 Regex rx = new Regex(pattern);
