@@ -91,6 +91,14 @@ namespace SPAgent.Tests
             }
         }
 
+        // the pieces of the tasks whose id starts with `task` that /psfile has ended with an error, once there are `count`.
+        // A test waits for the work it starts: xunit unloads the tests' AppDomain at the end, and Mono on arm64 crashes
+        // when that stops a thread still at work (SIGSEGV in pthread_exit)
+        public int ErrorPieces(string task, int count)
+        {
+            return WaitFor(() => Convert.ToInt32(Scalar("SELECT COUNT(*) FROM TMS_PS_PSTASK_DTL WHERE TASK_ID LIKE CONCAT(@value, '%') AND STATUS='E'", task)), n => n >= count);
+        }
+
         public static T WaitFor<T>(Func<T> value, Func<T, bool> done)
         {
             T result = value();

@@ -67,6 +67,8 @@ namespace SPAgent.Tests
             res = fx.Get("/ps?job_no=J-PS&spool_no=S2");
             Assert.Equal(3, (int)res["count"]);
             Assert.Equal(new[] { 1, 2, 5 }, agent.LoadPSTask((string)res["taskId"]).fileStatus.Select(f => f.pieceNo));
+            // S2 has no pieces stored: each one reaches /psfile, which stores its error, before the test ends
+            Assert.Equal(3, fx.ErrorPieces((string)res["taskId"], 3));
         }
 
         [Fact]
@@ -138,7 +140,7 @@ namespace SPAgent.Tests
         {
             string job_no = "J-ASYNC-" + Guid.NewGuid();
             agent.CallApiAsync(fx.Url("/ps?job_no=" + job_no + "&spool_no=S2"));
-            Assert.Equal(1L, AgentFixture.WaitFor(() => fx.Scalar("SELECT COUNT(*) FROM TMS_PS_PSTASK WHERE JOB_NO=@value", job_no), n => (long)n == 1));
+            Assert.Equal(3, fx.ErrorPieces(job_no, 3));
         }
     }
 }
