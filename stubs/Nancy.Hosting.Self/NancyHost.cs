@@ -54,10 +54,17 @@ namespace Nancy.Hosting.Self
         {
             Tuple<int, string> answer = bootstrapper.Handle(context.Request.HttpMethod, context.Request.RawUrl).Result;
             byte[] body = Encoding.UTF8.GetBytes(answer.Item2);
-            context.Response.StatusCode = answer.Item1;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = answer.Item1;
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                // the host was stopped, or the caller went away, while the request ran: only this answer is lost
+            }
         }
 
         public void Dispose()
